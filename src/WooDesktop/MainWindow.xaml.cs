@@ -54,7 +54,7 @@ public partial class MainWindow : Window
             if (ConfigService.IsConfigured())
             {
                 HideWelcome();
-                _ = AppServices.Sync.RequestSync();
+                AppServices.Sync.RequestSync();
             }
             else
             {
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         RefreshStoreChrome();
         ReloadActivePages();
         if (ConfigService.IsConfigured())
-            _ = AppServices.Sync.RequestSync(force: false);
+            AppServices.Sync.RequestSync(forceFull: false);
         ShowToast("فروشگاه فعال تغییر کرد", "#ECFDF5", "#059669", "\uE73E");
     }
 

@@ -53,7 +53,7 @@ public partial class OrderDetailWindow : Window
         var addressLines = OrderHelpers.FormatIranAddress(billing);
         AddressList.ItemsSource = addressLines.Count == 0
             ? new[] { new AddressRow("—", "آدرسی ثبت نشده") }
-            : addressLines.Select(a => new AddressRow(a.label, a.value)).ToArray();
+            : addressLines.Select(a => new AddressRow(a.Title, a.Value)).ToArray();
 
         // آیتم‌ها — واحد ارز و ستون SKU
         var ccy = cur ?? "";
@@ -90,9 +90,9 @@ public partial class OrderDetailWindow : Window
             NoteText.Text = note;
         }
 
-        StatusCombo.ItemsSource = OrderHelpers.Statuses.Select(s => s.label).ToList();
+        StatusCombo.ItemsSource = OrderHelpers.Statuses.Select(s => s.Label).ToList();
         var label = CacheRepository.StatusLabel(status);
-        StatusCombo.SelectedItem = OrderHelpers.Statuses.Any(s => s.label == label) ? label : OrderHelpers.Statuses[1].label;
+        StatusCombo.SelectedItem = OrderHelpers.Statuses.Any(s => s.Label == label) ? label : OrderHelpers.Statuses[1].Label;
 
         var quick = OrderHelpers.IsQuickOrder(_order)
                     && status != "cancelled" && status != "canceled"
@@ -108,7 +108,7 @@ public partial class OrderDetailWindow : Window
             return;
         }
         var label = StatusCombo.SelectedItem as string;
-        var key = OrderHelpers.Statuses.FirstOrDefault(s => s.label == label).key;
+        var key = OrderHelpers.Statuses.FirstOrDefault(s => s.Label == label).Slug;
         if (string.IsNullOrEmpty(key)) return;
         if (!int.TryParse(_order.GetProperty("id").ToString(), out var id)) return;
         if (!AppDialog.Confirm($"وضعیت سفارش #{id} به «{label}» تغییر کند؟", "تغییر وضعیت", this)) return;
@@ -160,7 +160,7 @@ public partial class OrderDetailWindow : Window
     {
         try
         {
-            PrinterService.PrintOrder(_order, silent: false);
+            PrinterService.PrintOrder(_order, showDialog: true);
             SetStatus("رسید به چاپگر ارسال شد", StatusTone.Success);
             if (_order.TryGetProperty("id", out var oid) && oid.ValueKind == JsonValueKind.Number)
                 PrintedOrders.MarkPrinted(oid.GetInt32());

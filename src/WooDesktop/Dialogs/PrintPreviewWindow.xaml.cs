@@ -43,7 +43,7 @@ public partial class PrintPreviewWindow : Window
     {
         try
         {
-            PrinterService.PrintOrder(_order, silent: false, _formatOverride, _printerOverride);
+            PrinterService.PrintOrder(_order, showDialog: true, _formatOverride, _printerOverride);
             if (_order.TryGetProperty("id", out var pid) && pid.ValueKind == System.Text.Json.JsonValueKind.Number)
                 Core.Print.PrintedOrders.MarkPrinted(pid.GetInt32());
             DialogResult = true;

@@ -82,7 +82,7 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
             _ = Task.Run(() =>
             {
                 UpdateNotice? notice = null;
-                try { notice = VersionService.GetUpdateNotice(force: false); } catch { }
+                try { notice = VersionService.GetUpdateNotice(forceRefresh: false); } catch { }
 
                 List<BannerItem> banners;
                 try { banners = BannerService.GetBanners(force: false); }
@@ -315,7 +315,7 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
         _ = Task.Run(() =>
         {
             try { BannerService.GetBanners(force: true); } catch { }
-            try { VersionService.GetUpdateNotice(force: true); } catch { }
+            try { VersionService.GetUpdateNotice(forceRefresh: true); } catch { }
             Dispatcher.Invoke(Reload);
         });
     }

@@ -42,7 +42,7 @@ public partial class SettingsPage : UserControl
         InitializeComponent();
         CustomerModeCombo.ItemsSource = CustomerModes.Select(m => m.label).ToList();
         FormatCombo.ItemsSource = PrintFormats.Select(m => m.label).ToList();
-        SoundCombo.ItemsSource = SoundService.Choices.Select(c => c.label).ToList();
+        SoundCombo.ItemsSource = SoundService.Choices.Select(c => c.Label).ToList();
         Loaded += (_, _) => Reload();
     }
 
