@@ -6,7 +6,8 @@ namespace WooDesktop.Core.Config;
 public static class AppPaths
 {
     public static string AppDir { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WooDesktop");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "WooDesktop");
 
     public static string StoresDir => Path.Combine(AppDir, "stores");
 
