@@ -110,7 +110,7 @@ public partial class MainWindow : Window
 
     private void OnCloseWindow(object sender, RoutedEventArgs e) => Close();
 
-    private void OnOpenWebsite(object sender, RoutedEventArgs e)
+    internal void OnOpenWebsite(object sender, RoutedEventArgs e)
     {
         try
         {

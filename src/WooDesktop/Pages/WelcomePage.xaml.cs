@@ -26,18 +26,6 @@ public partial class WelcomePage : UserControl
 
     private void OnBack(object sender, RoutedEventArgs e) => ResetView();
 
-    private void OnOpenWebsite(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://shop-desktop.example")
-            {
-                UseShellExecute = true,
-            });
-        }
-        catch
-        {
-            // ignore
-        }
-    }
+    private void OnOpenWebsite(object sender, RoutedEventArgs e) =>
+        (Window.GetWindow(this) as MainWindow)?.OnOpenWebsite(sender, e);
 }
