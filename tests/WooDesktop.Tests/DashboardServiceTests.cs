@@ -22,8 +22,8 @@ public class DashboardServiceTests
             fetched_at = Now,
             items = new[]
             {
-                new BannerItem { ImageUrl = "https://cdn.example/banner1.png", LinkUrl = "https://vendor.example/a", LocalImage = image },
-                new BannerItem { ImageUrl = "https://cdn.example/gone.png", LinkUrl = "https://vendor.example/b", LocalImage = image + ".gone" },
+                new BannerItem { LinkUrl = "https://vendor.example/a", LocalImage = image },
+                new BannerItem { LinkUrl = "https://vendor.example/b", LocalImage = image + ".gone" },
             },
         }));
 

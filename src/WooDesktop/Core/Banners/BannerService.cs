@@ -7,7 +7,6 @@ namespace WooDesktop.Core.Banners;
 
 public sealed class BannerItem
 {
-    public string ImageUrl { get; set; } = "";
     public string LinkUrl { get; set; } = "";
     public string LocalImage { get; set; } = "";
 }
@@ -60,7 +59,7 @@ public static class BannerService
                 var local = Path.Combine(ImagesDir, Path.GetFileName(uri.LocalPath));
                 if (!File.Exists(local))
                     File.WriteAllBytes(local, Http.GetByteArrayAsync(uri).GetAwaiter().GetResult());
-                items.Add(new BannerItem { ImageUrl = image, LinkUrl = Str(el, "link"), LocalImage = local });
+                items.Add(new BannerItem { LinkUrl = Str(el, "link"), LocalImage = local });
             }
             File.WriteAllText(CachePath, JsonSerializer.Serialize(new
             {
