@@ -3,6 +3,8 @@
 // the calls that WooCommerceClient makes, from an in-memory state loaded from seed.json beside it.
 //   dotnet run --project stubs/WooStub -- --urls http://127.0.0.1:5080
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 
 StubStore.Build(args).Run();
@@ -18,8 +20,11 @@ public static class StubStore
 
         var api = app.MapGroup("/wp-json/wc/v3").AddEndpointFilter(async (ctx, next) =>
         {
-            var q = ctx.HttpContext.Request.Query;
-            return store.Accepts(q["consumer_key"], q["consumer_secret"])
+            // Like WooCommerce: key and secret in the query over https, an OAuth 1.0a signature over http.
+            var r = ctx.HttpContext.Request;
+            return (r.IsHttps
+                    ? store.Accepts(r.Query["consumer_key"], r.Query["consumer_secret"])
+                    : store.AcceptsSigned(r.Method, $"{r.Scheme}://{r.Host}{r.PathBase}{r.Path}", r.Query))
                 ? await next(ctx)
                 : Error(401, "woocommerce_rest_authentication_error", "کلید یا رمز مصرف‌کننده نامعتبر است.");
         });
@@ -77,6 +82,16 @@ internal sealed class StoreState
     }
 
     public bool Accepts(string? key, string? secret) => key == _key && secret == _secret;
+
+    public bool AcceptsSigned(string method, string url, IQueryCollection query)
+    {
+        if (query["oauth_consumer_key"] != _key || query["oauth_signature_method"] != "HMAC-SHA256") return false;
+        var pairs = query.Where(p => p.Key != "oauth_signature").OrderBy(p => p.Key, StringComparer.Ordinal)
+            .Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value.ToString()));
+        var text = method + "&" + Uri.EscapeDataString(url) + "&" + Uri.EscapeDataString(string.Join("&", pairs));
+        var expected = HMACSHA256.HashData(Encoding.UTF8.GetBytes(_secret + "&"), Encoding.UTF8.GetBytes(text));
+        return Convert.ToBase64String(expected) == query["oauth_signature"];
+    }
 
     public JsonNode? Find(Func<StoreState, JsonArray> source, int id) =>
         source(this).FirstOrDefault(n => (int?)n!["id"] == id);

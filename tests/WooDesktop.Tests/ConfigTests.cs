@@ -61,6 +61,18 @@ public class ConfigTests
     }
 
     [Fact]
+    public void An_unreadable_config_is_not_saved_over()
+    {
+        ConfigService.AddStore(setActive: true);
+        var path = Path.Combine(AppPaths.AppDir, "config.json");
+        var half = File.ReadAllText(path)[..20];
+        File.WriteAllText(path, half);
+
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => ConfigService.Load());
+        Assert.Equal(half, File.ReadAllText(path));
+    }
+
+    [Fact]
     public void Store_address_is_normalized_or_refused()
     {
         Assert.NotNull(StoreUrlHelper.Normalize("  ").Error);

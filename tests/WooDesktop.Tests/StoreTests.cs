@@ -102,6 +102,8 @@ public class StoreTests : IAsyncLifetime
     {
         using (var good = _stub.Client())
             await good.TestConnectionAsync();
+        // over plain http the secret only signs the request
+        Assert.DoesNotContain(_stub.Queries, q => q.Contains(StubServer.Secret));
 
         using var bad = _stub.Client("wrong");
         var ex = await Assert.ThrowsAsync<WooCommerceException>(() => bad.TestConnectionAsync());

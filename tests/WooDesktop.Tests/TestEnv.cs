@@ -52,11 +52,20 @@ internal sealed class StubServer : IAsyncDisposable
 
     public string Url => _app.Urls.First();
 
+    /// <summary>The query string of every request the store received.</summary>
+    public List<string> Queries { get; } = [];
+
     public static async Task<StubServer> StartAsync()
     {
         var app = StubStore.Build(["--urls", "http://127.0.0.1:0"]);
+        var server = new StubServer(app);
+        app.Use(async (ctx, next) =>
+        {
+            lock (server.Queries) server.Queries.Add(ctx.Request.QueryString.Value ?? "");
+            await next();
+        });
         await app.StartAsync();
-        return new StubServer(app);
+        return server;
     }
 
     public WooCommerceClient Client(string secret = Secret) => new(Url, Key, secret, 10);

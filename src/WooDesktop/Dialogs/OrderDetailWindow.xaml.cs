@@ -130,6 +130,11 @@ public partial class OrderDetailWindow : Window
 
     private async void OnCancelQuick(object sender, RoutedEventArgs e)
     {
+        if (!ConfigService.IsConfigured())
+        {
+            AppDialog.Warning("ابتدا تنظیمات اتصال را کامل کنید", "خطا", this);
+            return;
+        }
         if (!int.TryParse(_order.GetProperty("id").ToString(), out var id)) return;
         if (!AppDialog.Confirm($"سفارش #{id} لغو شود؟", "لغو سفارش", this)) return;
         try

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using WooDesktop.Core.Util;
+using WooDesktop.Ui;
 
 namespace WooDesktop.Pages;
 
@@ -30,9 +31,10 @@ public partial class ChangesPage : UserControl
                 .ToList();
             List.ItemsSource = rows;
         }
-        catch
+        catch (Exception ex)
         {
             List.ItemsSource = null;
+            AppToast.Error(ex.Message);
         }
     }
 

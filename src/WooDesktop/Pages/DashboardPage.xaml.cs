@@ -263,7 +263,7 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
         var rOuter = 56.0;
 
         DonutA.Data = Arc(cx, cy, rOuter, 0, 360.0 * paid / total);
-        DonutB.Data = Arc(cx, cy, rOuter, 360.0 * paid / total, 360.0);
+        DonutB.Data = Arc(cx, cy, rOuter, 360.0 * paid / total, 360.0 * (paid + other) / total);
     }
 
     private static Geometry Arc(double cx, double cy, double r, double startDeg, double endDeg)

@@ -16,6 +16,7 @@ namespace WooDesktop.Pages;
 public partial class QuickOrderPage : UserControl
 {
     private readonly ObservableCollection<CartLine> _cart = new();
+    private bool _submitting;
 
     public QuickOrderPage()
     {
@@ -124,6 +125,7 @@ public partial class QuickOrderPage : UserControl
 
     private async void OnSubmit(object sender, RoutedEventArgs e)
     {
+        if (_submitting) return;
         if (_cart.Count == 0)
         {
             SetStatus("سبد خالی است", StatusTone.Warning);
@@ -134,6 +136,7 @@ public partial class QuickOrderPage : UserControl
             Dialogs.AppDialog.Error("اتصال پیکربندی نشده", "خطا");
             return;
         }
+        _submitting = true;
         try
         {
             SetStatus("در حال ثبت سفارش…", StatusTone.Info);
@@ -192,6 +195,10 @@ public partial class QuickOrderPage : UserControl
         {
             SetStatus(ex.Message, StatusTone.Error);
             Dialogs.AppDialog.Error(ex.Message, "خطا");
+        }
+        finally
+        {
+            _submitting = false;
         }
     }
 

@@ -203,7 +203,16 @@ public partial class SettingsPage : UserControl
                 labels.Add(label);
             }
         }
-        catch { }
+        catch (System.Exception ex)
+        {
+            StatusMsg.Text = ex.Message;
+            // مشتری ذخیره‌شده می‌ماند تا ذخیره‌ی بعدی آن را صفر نکند
+            if (selectedId > 0)
+            {
+                _customerMap[$"#{selectedId}"] = selectedId;
+                labels.Add($"#{selectedId}");
+            }
+        }
         FixedCustomerCombo.ItemsSource = labels;
         var key = _customerMap.FirstOrDefault(kv => kv.Value == selectedId).Key;
         FixedCustomerCombo.SelectedItem = key ?? labels[0];
@@ -316,6 +325,7 @@ public partial class SettingsPage : UserControl
     private async void OnTest(object sender, RoutedEventArgs e)
     {
         OnSave(sender, e);
+        if (StoreUrlHelper.Normalize(UrlBox.Text).Error is not null) return;  // ذخیره نشد؛ پیام خطا می‌ماند
         if (!ConfigService.IsConfigured())
         {
             StatusMsg.Text = "کلید و رمز را کامل کنید.";
@@ -375,15 +385,15 @@ public partial class SettingsPage : UserControl
         string fmt = PrintFormats.FirstOrDefault(f => f.label == fmtLabel).key ?? "thermal80";
         string printer = PrinterCombo.SelectedItem as string ?? "";
         // سفارش نمونه در حد چند خط برای آزمودن قالب
-        var order = System.Text.Json.JsonDocument.Parse(@"{""id"":9999,""status"":""processing"",""total"":""150000"",""currency"":""IRT"",""date_created"":""2026-01-01T12:00:00"",
+        using var doc = System.Text.Json.JsonDocument.Parse(@"{""id"":9999,""status"":""processing"",""total"":""150000"",""currency"":""IRT"",""date_created"":""2026-01-01T12:00:00"",
  ""billing"":{""first_name"":""علی"",""last_name"":""تست"",""phone"":""09120000000"",""email"":""test@example.com"",
    ""address_1"":""خیابان نمونه"",""city"":""تهران""},
  ""payment_method_title"":""پرداخت آنلاین"",
  ""line_items"":[
    {""name"":""کالای نمونه با نام بلند برای تست شکستن خط"",""quantity"":2,""price"":""75000"",""total"":""150000"",""sku"":""TEST""},
    {""name"":""کالای دوم"",""quantity"":1,""price"":""0"",""total"":""0"",""sku"":""DEMO""}
- ]}").RootElement.Clone();
-        return (fmt, printer, order);
+ ]}");
+        return (fmt, printer, doc.RootElement.Clone());
     }
 
     private void OnPreviewSound(object sender, RoutedEventArgs e)
@@ -397,6 +407,7 @@ public partial class SettingsPage : UserControl
     private void OnSyncAll(object sender, RoutedEventArgs e)
     {
         OnSave(sender, e);
+        if (StoreUrlHelper.Normalize(UrlBox.Text).Error is not null) return;
         AppServices.Sync.RequestSync();
         StatusMsg.Text = "همگام‌سازی همه شروع شد.";
     }

@@ -1,12 +1,14 @@
 using System.Globalization;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
 namespace WooDesktop.Core.Api;
 
 /// <summary>
-/// کلاینت REST ووکامرس (wp-json/wc/v3)، با consumer_key و consumer_secret در query.
+/// کلاینت REST ووکامرس (wp-json/wc/v3)، با consumer_key و consumer_secret در query روی https
+/// و امضای OAuth 1.0a یک‌مرحله‌ای روی http تا رمز بی‌رمزنگاری فرستاده نشود.
 /// هر خطا WooCommerceException با پیام خوانا است.
 /// </summary>
 public sealed class WooCommerceClient : IDisposable
@@ -60,11 +62,14 @@ public sealed class WooCommerceClient : IDisposable
     private async Task<(JsonElement Body, System.Net.Http.Headers.HttpResponseHeaders Headers)> SendAsync(
         HttpMethod method, string path, Dictionary<string, string>? query, object? body, CancellationToken ct)
     {
-        var q = new Dictionary<string, string>(query ?? [])
+        var q = new Dictionary<string, string>(query ?? []);
+        if (_baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
-            ["consumer_key"] = _consumerKey,
-            ["consumer_secret"] = _consumerSecret,
-        };
+            q["consumer_key"] = _consumerKey;
+            q["consumer_secret"] = _consumerSecret;
+        }
+        else
+            Sign(method, _baseUrl + path, q);
         var url = _baseUrl + path + "?" + string.Join("&",
             q.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value)));
         using var request = new HttpRequestMessage(method, url);
@@ -113,6 +118,19 @@ public sealed class WooCommerceClient : IDisposable
             }
             return (json, response.Headers);
         }
+    }
+
+    private void Sign(HttpMethod method, string url, Dictionary<string, string> q)
+    {
+        q["oauth_consumer_key"] = _consumerKey;
+        q["oauth_timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
+        q["oauth_nonce"] = Guid.NewGuid().ToString("N");
+        q["oauth_signature_method"] = "HMAC-SHA256";
+        var pairs = q.OrderBy(kv => kv.Key, StringComparer.Ordinal)
+            .Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value));
+        var text = method.Method + "&" + Uri.EscapeDataString(url) + "&" + Uri.EscapeDataString(string.Join("&", pairs));
+        q["oauth_signature"] = Convert.ToBase64String(
+            HMACSHA256.HashData(Encoding.UTF8.GetBytes(_consumerSecret + "&"), Encoding.UTF8.GetBytes(text)));
     }
 
     public void Dispose() => _http.Dispose();

@@ -23,8 +23,9 @@ public static class ConfigService
             {
                 cfg = JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(ConfigPath)) ?? new AppConfig();
             }
-            catch
+            catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
             {
+                // فایل خراب یا قفل را با تنظیمات خالی بازنویسی نمی‌کنیم
                 cfg = new AppConfig();
             }
             if (string.IsNullOrEmpty(cfg.InstallId))

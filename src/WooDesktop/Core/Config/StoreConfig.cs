@@ -11,6 +11,7 @@ public sealed class StoreConfig
     public string SellerAddress { get; set; } = "";
     public string ManagerPhone { get; set; } = "";
     public string? RegistrationSubmittedAt { get; set; }
+    public string? RegisteredPhone { get; set; }
     public string OrderCustomerMode { get; set; } = "guest";
     public int DefaultCustomerId { get; set; }
     public bool OrderShippingEnabled { get; set; }

@@ -57,7 +57,8 @@ public static class Database
     internal static SqliteConnection Open()
     {
         if (_path is null) Init();
-        var conn = new SqliteConnection(_connectionString);
+        SqliteConnection conn;
+        lock (Gate) conn = new SqliteConnection(_connectionString);
         conn.Open();
         return conn;
     }

@@ -44,12 +44,13 @@ public static class PrinterService
     {
         try
         {
-            return (new LocalPrintServer())
-                .GetPrintQueues(new[]
+            using var server = new LocalPrintServer();
+            using var queues = server.GetPrintQueues(new[]
                 {
                     EnumeratedPrintQueueTypes.Local,
                     EnumeratedPrintQueueTypes.Connections
-                })
+                });
+            return queues
                 .Select(q => q.Name)
                 .Distinct()
                 .OrderBy(n => n)
@@ -66,7 +67,9 @@ public static class PrinterService
     {
         try
         {
-            return new LocalPrintServer().DefaultPrintQueue?.Name ?? "";
+            using var server = new LocalPrintServer();
+            using var queue = server.DefaultPrintQueue;
+            return queue?.Name ?? "";
         }
         catch
         {
@@ -909,7 +912,7 @@ public static class PrinterService
             G("address_2"),
             G("city"),
             G("state"),
-            Fa(G("postcode"))
+            G("postcode") is { Length: > 0 } postcode ? Fa(postcode) : ""
         }.Where(p => !string.IsNullOrWhiteSpace(p));
         var joined = string.Join("، ", parts);
         return string.IsNullOrWhiteSpace(joined) ? "—" : joined;

@@ -20,7 +20,7 @@ public static class RegistrationService
         var phone = NormalizeIranMobile(store.ManagerPhone);
         if (phone == null || string.IsNullOrWhiteSpace(store.StoreUrl)) return;
         if (!string.IsNullOrWhiteSpace(store.RegistrationSubmittedAt) &&
-            string.Equals(NormalizeIranMobile(store.ManagerPhone), phone, StringComparison.Ordinal)) return;
+            string.Equals(store.RegisteredPhone, phone, StringComparison.Ordinal)) return;
         _ = Task.Run(async () =>
         {
             try
@@ -40,6 +40,7 @@ public static class RegistrationService
                 {
                     if (s.Id != store.Id) return;
                     s.ManagerPhone = phone;
+                    s.RegisteredPhone = phone;
                     s.RegistrationSubmittedAt = DateTime.UtcNow.ToString("o");
                 });
             }

@@ -48,6 +48,7 @@ public sealed class SyncService
             var extra = new Dictionary<string, string> { ["status"] = "publish" };
             var items = await FetchDeltaAsync("products", cursor, extra, ct);
             result.Fetched = items.Count;
+            var variationsFailed = false;
 
             foreach (var p in items)
             {
@@ -69,13 +70,14 @@ public sealed class SyncService
                         }
                         catch
                         {
-                            // ignore per-parent failure; will retry next cycle
+                            // ignore per-parent failure; the cursor stays, so the next cycle retries
+                            variationsFailed = true;
                         }
                     }
                 }
             }
 
-            var newCursor = MaxModified(items, cursor);
+            var newCursor = variationsFailed ? null : MaxModified(items, cursor);
             // Backfill variations for any known variable product missing them.
             foreach (var parentId in _repo.ListVariableParentIdsMissingVariations())
             {
@@ -167,7 +169,7 @@ public sealed class SyncService
             {
                 var id = o.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.Number
                     ? idEl.GetInt32() : 0;
-                var before = id > 0 ? _repo.GetOrder(id) : null;
+                using var before = id > 0 ? _repo.GetOrder(id) : null;
                 Tally(result, _repo.UpsertOrder(o));
                 if (!isFirstSync && BecamePaid(before, o))
                 {
@@ -329,12 +331,14 @@ public sealed class SyncWorker : IDisposable
     {
         if (_loop is not null) return;
         _cts = new System.Threading.CancellationTokenSource();
-        _loop = Task.Run(() => LoopAsync(_cts.Token));
+        var token = _cts.Token;
+        _loop = Task.Run(() => LoopAsync(token));
     }
 
     public void Stop()
     {
         try { _cts?.Cancel(); } catch { /* ignore */ }
+        _cts?.Dispose();
         _cts = null;
         _loop = null;
     }

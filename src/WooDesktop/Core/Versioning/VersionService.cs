@@ -50,16 +50,16 @@ public static class VersionService
             using var doc = JsonDocument.Parse(json);
             if (Normalize(doc.RootElement) is { } notice)
             {
-                WriteCache(notice);
+                try { WriteCache(notice); } catch { /* the fresh notice stands without a cache */ }
                 return notice;
             }
             return null;
         }
         catch
         {
-            // Fall back to the notice shipped with the app.
+            // Without a cached result, fall back to the notice shipped with the app.
             var path = Path.Combine(AppContext.BaseDirectory, "Assets", "Banners", "woodesktop-version.json");
-            if (File.Exists(path))
+            if (ReadCache().Notice is null && File.Exists(path))
             {
                 try
                 {
