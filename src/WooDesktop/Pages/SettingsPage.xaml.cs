@@ -209,8 +209,9 @@ public partial class SettingsPage : UserControl
             // مشتری ذخیره‌شده می‌ماند تا ذخیره‌ی بعدی آن را صفر نکند
             if (selectedId > 0)
             {
-                _customerMap[$"#{selectedId}"] = selectedId;
-                labels.Add($"#{selectedId}");
+                var saved = $"#{selectedId}";
+                _customerMap[saved] = selectedId;
+                labels.Add(saved);
             }
         }
         FixedCustomerCombo.ItemsSource = labels;
