@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using WooDesktop.Core.Api;
 using WooDesktop.Core.Config;
+using WooDesktop.Core.Orders;
 using WooDesktop.Core.Print;
 
 namespace WooDesktop.Pages;
@@ -164,10 +165,10 @@ public partial class QuickOrderPage : UserControl
                 ["status"] = "processing",
                 ["set_paid"] = true,
                 ["customer_id"] = customerId,
-                ["customer_note"] = "ثبت‌شده از سفارش سریع ووکامرس",
+                ["customer_note"] = OrderHelpers.QuickOrderNote,
                 ["meta_data"] = new object[]
                 {
-                    new { key = "_woopc_quick_order", value = "1" },
+                    new { key = OrderHelpers.QuickOrderMetaKey, value = "1" },
                 },
                 ["line_items"] = _cart.Select(c => new { product_id = c.ProductId, quantity = c.Quantity }).ToArray(),
                 ["shipping_lines"] = shippingLines,
