@@ -6,6 +6,7 @@ using WooDesktop.Core.Config;
 using WooDesktop.Core.Data;
 using WooDesktop.Core.Print;
 using WooDesktop.Core.Orders;
+using WooDesktop.Core.Util;
 using WooDesktop.Ui;
 
 namespace WooDesktop.Dialogs;
@@ -34,7 +35,7 @@ public partial class OrderDetailWindow : Window
         var (bg, fg) = StatusColors(status);
         StatusBadgeBorder.Background = bg; StatusBadge.Foreground = fg;
 
-        DateText.Text = "تاریخ ثبت: " + WooDesktop.Core.Util.Jalali.FormatDateTime(
+        DateText.Text = "تاریخ ثبت: " + Jalali.FormatDateTime(
             _order.TryGetProperty("date_created", out var jd) ? jd.GetString() : null);
 
         var totalStr = _order.TryGetProperty("total", out var t) ? t.ToString() : "0";
@@ -49,7 +50,7 @@ public partial class OrderDetailWindow : Window
         PaymentText.Text = string.IsNullOrWhiteSpace(pm) ? "—" : pm;
 
         // آدرس
-        System.Text.Json.JsonElement? billing = _order.TryGetProperty("billing", out var bl) ? bl : null;
+        JsonElement? billing = _order.TryGetProperty("billing", out var bl) ? bl : null;
         var addressLines = OrderHelpers.FormatIranAddress(billing);
         AddressList.ItemsSource = addressLines.Count == 0
             ? new[] { new AddressRow("—", "آدرسی ثبت نشده") }

@@ -44,8 +44,8 @@ public partial class PrintPreviewWindow : Window
         try
         {
             PrinterService.PrintOrder(_order, showDialog: true, _formatOverride, _printerOverride);
-            if (_order.TryGetProperty("id", out var pid) && pid.ValueKind == System.Text.Json.JsonValueKind.Number)
-                Core.Print.PrintedOrders.MarkPrinted(pid.GetInt32());
+            if (_order.TryGetProperty("id", out var pid) && pid.ValueKind == JsonValueKind.Number)
+                PrintedOrders.MarkPrinted(pid.GetInt32());
             DialogResult = true;
             Close();
         }

@@ -158,7 +158,7 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
                 Height = 8,
                 Margin = new Thickness(3, 0, 3, 0),
                 Fill = i == _bannerIndex
-                    ? System.Windows.Media.Brushes.White
+                    ? Brushes.White
                     : new SolidColorBrush(Color.FromArgb(140, 255, 255, 255)),
                 Cursor = Cursors.Hand
             };

@@ -41,7 +41,7 @@ public partial class HelpPage : UserControl
         }
         catch (Exception ex)
         {
-            Dialogs.AppDialog.Warning(ex.Message, "هشدار", null);
+            AppDialog.Warning(ex.Message, "هشدار", null);
         }
     }
 }

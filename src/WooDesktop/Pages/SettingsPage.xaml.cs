@@ -114,7 +114,7 @@ public partial class SettingsPage : UserControl
             StatProductsWhen.Text = FriendlyLastUpdate(states["products"].GetValueOrDefault("last_sync_at"));
             StatCustomersWhen.Text = FriendlyLastUpdate(states["customers"].GetValueOrDefault("last_sync_at"));
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             StatOrdersWhen.Text = ex.Message;
             StatProductsWhen.Text = "—";
@@ -129,8 +129,8 @@ public partial class SettingsPage : UserControl
         var parsed = Jalali.Parse(text);
         if (parsed is null) return "هنوز بروزرسانی نشده";
         // زمان‌های ذخیره‌شده UTC هستند
-        var local = parsed.Value.Kind == System.DateTimeKind.Utc ? parsed.Value.ToLocalTime() : parsed.Value;
-        var delta = System.DateTime.Now - local;
+        var local = parsed.Value.Kind == DateTimeKind.Utc ? parsed.Value.ToLocalTime() : parsed.Value;
+        var delta = DateTime.Now - local;
         string when;
         if (delta.TotalSeconds < 90)
             when = "همین الان";
@@ -203,7 +203,7 @@ public partial class SettingsPage : UserControl
                 labels.Add(label);
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             StatusMsg.Text = ex.Message;
             // مشتری ذخیره‌شده می‌ماند تا ذخیره‌ی بعدی آن را صفر نکند
@@ -303,16 +303,16 @@ public partial class SettingsPage : UserControl
             s.OrderCustomerMode = mode;
             s.DefaultCustomerId = fixedId;
             s.OrderShippingEnabled = ShippingCheck.IsChecked == true;
-            s.OrderShippingAmount = System.Math.Max(0, shipAmt);
+            s.OrderShippingAmount = Math.Max(0, shipAmt);
             s.AutoPrintPaidOrders = AutoPrintCheck.IsChecked == true;
             s.PrintPrinterName = printer;
             s.PrintFormat = fmt;
             s.OrderSoundEnabled = SoundCheck.IsChecked == true;
             s.OrderSoundType = soundKey;
             s.AutoSyncEnabled = AutoSyncCheck.IsChecked == true;
-            s.OrdersSyncMinutes = System.Math.Max(1, oi > 0 ? oi : 5);
-            s.ProductsSyncMinutes = System.Math.Max(1, pi > 0 ? pi : 60);
-            s.CustomersSyncMinutes = System.Math.Max(1, ci > 0 ? ci : 120);
+            s.OrdersSyncMinutes = Math.Max(1, oi > 0 ? oi : 5);
+            s.ProductsSyncMinutes = Math.Max(1, pi > 0 ? pi : 60);
+            s.CustomersSyncMinutes = Math.Max(1, ci > 0 ? ci : 120);
         });
         Database.Init();
         var cfg = ConfigService.Load();
@@ -340,7 +340,7 @@ public partial class SettingsPage : UserControl
             await client.TestConnectionAsync();
             StatusMsg.Text = "اتصال موفق بود.";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             StatusMsg.Text = ex.Message;
         }
@@ -357,7 +357,7 @@ public partial class SettingsPage : UserControl
                            : fmt == "a5" ? "نمونه فاکتور A5 ارسال شد."
                            : "نمونه رسید حرارتی ارسال شد.";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             StatusMsg.Text = ex.Message;
             AppDialog.Error(ex.Message, "خطای پرینت");
@@ -373,7 +373,7 @@ public partial class SettingsPage : UserControl
         {
             PrinterService.ShowPreview(order, Window.GetWindow(this), fmt, printer);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             StatusMsg.Text = ex.Message;
             AppDialog.Error(ex.Message, "خطای پیش‌نمایش");

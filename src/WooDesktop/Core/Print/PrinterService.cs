@@ -123,7 +123,7 @@ public static class PrinterService
     {
         RunOnUi(() =>
         {
-            var cfg = WooDesktop.Core.Config.ConfigService.Load();
+            var cfg = ConfigService.Load();
             var store = cfg.ActiveStore;
             var format = ResolveFormat(formatOverride);
             var printerName = printerOverride ?? store?.PrintPrinterName ?? "";
@@ -132,14 +132,14 @@ public static class PrinterService
             var receipt = BuildReceipt(order, format);
             PrepareVisual(receipt, width);
 
-            var pd = new System.Windows.Controls.PrintDialog();
+            var pd = new PrintDialog();
             // Route the job to the selected printer queue (skip sentinel default).
             if (!string.IsNullOrWhiteSpace(printerName)
                 && !printerName.Contains("پیش‌فرض", StringComparison.Ordinal))
             {
                 try
                 {
-                    pd.PrintQueue = (new LocalPrintServer()).GetPrintQueue(printerName);
+                    pd.PrintQueue = new LocalPrintServer().GetPrintQueue(printerName);
                 }
                 catch
                 {
@@ -162,7 +162,7 @@ public static class PrinterService
     /// <summary>Print any paid order whose ID hasn't been printed yet.</summary>
     public static void PrintNewlyPaid(IEnumerable<JsonElement> orders)
     {
-        var cfg = WooDesktop.Core.Config.ConfigService.Load();
+        var cfg = ConfigService.Load();
         var store = cfg.ActiveStore;
         if (store?.AutoPrintPaidOrders != true)
             return;
@@ -202,7 +202,7 @@ public static class PrinterService
 
     private static void RunOnUi(Action action)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher is null || dispatcher.CheckAccess())
             action();
         else
@@ -272,7 +272,7 @@ public static class PrinterService
 
         var stack = new StackPanel { FlowDirection = FlowDirection.RightToLeft };
 
-        var root = new System.Windows.Controls.ContentControl
+        var root = new ContentControl
         {
             Width = ThermalWidthDip,
             Background = Brushes.White,
@@ -335,7 +335,7 @@ public static class PrinterService
             TextAlignment = TextAlignment.Left,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 4),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
             FlowDirection = FlowDirection.RightToLeft,
         });
 
@@ -427,7 +427,7 @@ public static class PrinterService
 
         var stack = new StackPanel { FlowDirection = FlowDirection.RightToLeft };
 
-        var root = new System.Windows.Controls.ContentControl
+        var root = new ContentControl
         {
             Width = pageWidth,
             Background = Brushes.White,
@@ -479,7 +479,7 @@ public static class PrinterService
 
         var meta = new StackPanel
         {
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left
+            HorizontalAlignment = HorizontalAlignment.Left
         };
         meta.Children.Add(new TextBlock
         {
@@ -745,7 +745,7 @@ public static class PrinterService
             FontSize = 9,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
             TextAlignment = col == 0 ? TextAlignment.Left : TextAlignment.Center,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(3, 1, 3, 1),
         };
@@ -777,7 +777,7 @@ public static class PrinterService
             FontSize = fontSize,
             TextAlignment = align,
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(4, 1, 4, 1),
         };
         Grid.SetColumn(tb, col);
@@ -790,7 +790,7 @@ public static class PrinterService
         FontSize = 10,
         Foreground = Ink,
         TextAlignment = TextAlignment.Left,
-        HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+        HorizontalAlignment = HorizontalAlignment.Stretch,
         Margin = new Thickness(0, 0, 0, 2)
     };
 
@@ -816,7 +816,7 @@ public static class PrinterService
 
     private static string StoreDisplayName()
     {
-        var store = WooDesktop.Core.Config.ConfigService.Load().ActiveStore;
+        var store = ConfigService.Load().ActiveStore;
         if (!string.IsNullOrWhiteSpace(store?.Name))
             return store.Name;
 
@@ -918,8 +918,8 @@ public static class PrinterService
         return string.IsNullOrWhiteSpace(joined) ? "—" : joined;
     }
 
-    private static System.Windows.Media.SolidColorBrush Brush(string hex) =>
-        (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter()
+    private static SolidColorBrush Brush(string hex) =>
+        (SolidColorBrush)new BrushConverter()
             .ConvertFromString(hex)!;
 
     private static readonly FontFamily FaFont = new(

@@ -270,7 +270,7 @@ public sealed class SyncService
         }
     }
 
-    private static bool BecamePaid(System.Text.Json.JsonDocument? previous, JsonElement current)
+    private static bool BecamePaid(JsonDocument? previous, JsonElement current)
     {
         if (!IsPaid(current)) return false;
         return previous is null || !IsPaid(previous.RootElement);
@@ -319,8 +319,8 @@ public sealed class SyncService
 public sealed class SyncWorker : IDisposable
 {
     private readonly object _gate = new();
-    private System.Threading.CancellationTokenSource? _cts;
-    private System.Threading.Tasks.Task? _loop;
+    private CancellationTokenSource? _cts;
+    private Task? _loop;
     private bool _busy;
 
     public event Action<string, SyncResult>? SyncCompleted;
@@ -330,7 +330,7 @@ public sealed class SyncWorker : IDisposable
     public void Start()
     {
         if (_loop is not null) return;
-        _cts = new System.Threading.CancellationTokenSource();
+        _cts = new CancellationTokenSource();
         var token = _cts.Token;
         _loop = Task.Run(() => LoopAsync(token));
     }
