@@ -54,7 +54,7 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
             MonthSalesHint.Text = "درآمد ماه جاری";
 
             var byStatus = AppServices.Repo.OrdersByStatus();
-            var paid = (byStatus.GetValueOrDefault("completed") + byStatus.GetValueOrDefault("processing"));
+            var paid = byStatus.GetValueOrDefault("completed") + byStatus.GetValueOrDefault("processing");
             var other = byStatus.Values.Sum() - paid;
             if (other < 0)
                 other = 0;

@@ -210,13 +210,12 @@ public sealed class SyncService
 
     public async Task<Dictionary<string, SyncResult>> SyncAllAsync(bool forceFull = false, CancellationToken ct = default)
     {
-        var outcomes = new Dictionary<string, SyncResult>
+        return new Dictionary<string, SyncResult>
         {
             ["products"] = await SyncProductsAsync(forceFull, ct),
             ["customers"] = await SyncCustomersAsync(forceFull, ct),
             ["orders"] = await SyncOrdersAsync(forceFull, ct)
         };
-        return outcomes;
     }
 
     private async Task<List<JsonElement>> FetchDeltaAsync(string path, string? modifiedAfter,
